@@ -81,7 +81,7 @@ namespace CreateJarBook.Tests
             string book = NewDir("check_book");
             File.WriteAllText(Path.Combine(book, "1.txt"), "text");
 
-            Assert.StartsWith(message, RunMain(out string console, outDir, jarName, bookDir, title));
+            Assert.StartsWith(message, RunMain(out _, outDir, jarName, bookDir, title));
             Assert.Empty(Directory.GetFileSystemEntries(output));
             Assert.Single(Directory.GetFileSystemEntries(book));
         }
@@ -108,7 +108,7 @@ namespace CreateJarBook.Tests
             File.WriteAllText(Path.Combine(book, "sub", "2.txt"), "第二章");
             Directory.CreateDirectory(Path.Combine(book, "empty"));
 
-            RunMain(out string console, "pack_out", "测试.jar", "pack_book", "测试书");
+            RunMain(out _, "pack_out", "测试.jar", "pack_book", "测试书");
 
             string[] classes = { "BookMidlet", "a", "b", "c", "d", "e", "f", "g", "h", "i", "j", "k", "l", "m" };
             using (var jar = new ZipFile(Path.Combine(output, "测试.jar")))
@@ -139,7 +139,7 @@ namespace CreateJarBook.Tests
             NewDir("pack_book");
             Directory.CreateDirectory(startupPath + "pack_out/dir.jar");
 
-            Assert.StartsWith("创建出错:", RunMain(out string console, "pack_out", "dir.jar", "pack_book", "书"));
+            Assert.StartsWith("创建出错:", RunMain(out _, "pack_out", "dir.jar", "pack_book", "书"));
         }
     }
 }
