@@ -154,8 +154,11 @@ namespace CreateJarBook
             }
             catch (Exception e)
             {
-                // Errors from packing are logged; the process still ends normally.
-                log("创建出错:" + e.ToString());
+                // Errors from packing are shown and logged, and the process ends with exit code 1.
+                string output = "创建出错:" + e.ToString();
+                Console.WriteLine(output);
+                log(output);
+                Environment.ExitCode = 1;
             }
         }
 
@@ -283,15 +286,16 @@ namespace CreateJarBook
 
 
                 //读res目下的文件
-                Stream myRes = Assembly.GetCallingAssembly().GetManifestResourceStream("CreateJarBook.res." + resName);
+                using (Stream myRes = Assembly.GetCallingAssembly().GetManifestResourceStream("CreateJarBook.res." + resName))
+                {
+                    // Reads the whole resource in one call; Stream.Read may return fewer bytes than
+                    // requested, and any shortfall leaves zeros in the tail.
+                    int len = (int)myRes.Length;
+                    byte[] bb = new byte[len];
+                    myRes.Read(bb, 0, len);
 
-                // Reads the whole resource in one call; Stream.Read may return fewer bytes than
-                // requested, and any shortfall leaves zeros in the tail.
-                int len = (int)myRes.Length;
-                byte[] bb = new byte[len];
-                myRes.Read(bb, 0, len);
-
-                fs.Write(bb, 0, bb.Length);
+                    fs.Write(bb, 0, bb.Length);
+                }
 
 
             }
