@@ -142,7 +142,7 @@ namespace CreateJarBook
 
                 // Must run after the class files and before zipping so the manifest is packed with
                 // them.
-                createMainfest(sourceDir, bookName);
+                createManifest(sourceDir, bookName);
                 string installFile = jarDir + jarName;
 
                 FastZip fastZip = new FastZip();
@@ -171,7 +171,7 @@ namespace CreateJarBook
 
         }
 
-        static void createMainfest(string sourceDir, string bookName)
+        static void createManifest(string sourceDir, string bookName)
         {
             string metaDir = sourceDir + @"META-INF\";
             if (false == Directory.Exists(metaDir))
@@ -179,22 +179,22 @@ namespace CreateJarBook
                 Directory.CreateDirectory(metaDir);
             }
 
-            string resName = metaDir + "MANIFEST.MF";
+            string manifestFile = metaDir + "MANIFEST.MF";
 
             FileStream fs = null;
 
             try
             {
 
-                if (File.Exists(resName))
+                if (File.Exists(manifestFile))
                 {
                     // Truncate empties an existing file before rewriting; a missing file would
                     // make Truncate throw, so Create is used then.
-                    fs = File.Open(resName, FileMode.Truncate);
+                    fs = File.Open(manifestFile, FileMode.Truncate);
                 }
                 else
                 {
-                    fs = File.Open(resName, FileMode.Create);
+                    fs = File.Open(manifestFile, FileMode.Create);
                 } 
 
                 byte[] bb = Encoding.UTF8.GetBytes("Manifest-Version: 1.0\r\n");
