@@ -71,12 +71,12 @@ namespace CreateJarBook
             }
             // Only the jar name and the book title are checked against file-name characters; the
             // two folder paths are checked only for existence.
-            char[] cs = System.IO.Path.GetInvalidFileNameChars();
-            foreach(char c2 in cs)
+            char[] invalidChars = System.IO.Path.GetInvalidFileNameChars();
+            foreach(char invalidChar in invalidChars)
             {
                 foreach(char c in jarName)
                 {
-                    if (c == c2)
+                    if (c == invalidChar)
                     {
                         string output = "输出jar文件名中含有非法字符[" + c + "]-" + jarName;
                         Console.WriteLine(output);
@@ -96,11 +96,11 @@ namespace CreateJarBook
             }
 
 
-            foreach (char c2 in cs)
+            foreach (char invalidChar in invalidChars)
             {
                 foreach (char c in bookName)
                 {
-                    if (c == c2)
+                    if (c == invalidChar)
                     {
                         string output="输入的书名含有非法字符[" + c + "]-" + bookName ;
                         Console.WriteLine(output);
