@@ -367,7 +367,7 @@ namespace CreateJarBook
         /// </summary>
         static string combinepath(string appPath, string relPath)
         {
-            string appPath1 = appPath;
+            string parentPath = appPath;
             if (false == appPath.EndsWith(@"\"))
             {
                 appPath += @"\";
@@ -380,7 +380,7 @@ namespace CreateJarBook
             }
 
             // Anything starting with "." but not ".\" or "..\" (for example ".x") falls through to
-            // the parent-folder loop, which leaves relPath as is and joins it to appPath1.
+            // the parent-folder loop, which leaves relPath as is and joins it to parentPath.
             if (false == relPath.StartsWith(".") && false == relPath.StartsWith("\\"))
             {
                 return appPath + relPath;
@@ -397,27 +397,27 @@ namespace CreateJarBook
                 return appPath + relPath.Substring(1);
             }
 
-            // appPath1 keeps the unpadded base so the trailing backslash can be stripped here
+            // parentPath keeps the unpadded base so the trailing backslash can be stripped here
             // before trimming folders for each "..\".
-            if (appPath1.EndsWith(@"\"))
+            if (parentPath.EndsWith(@"\"))
             {
-                appPath1 = appPath1.Substring(0, appPath1.Length - 1);
+                parentPath = parentPath.Substring(0, parentPath.Length - 1);
             }
             while (0 == relPath.IndexOf("..\\"))
             {
                 relPath = relPath.Substring(3);
-                int index = appPath1.LastIndexOf(@"\");
+                int index = parentPath.LastIndexOf(@"\");
                 // When no backslash is left, a further "..\" is consumed without shortening the
                 // path, so extra levels stop at the drive root.
                 if (-1 != index)
                 {
-                    appPath1 = appPath1.Substring(0, index);
+                    parentPath = parentPath.Substring(0, index);
                 }
                 
             }
 
 
-            return appPath1 + @"\" + relPath;
+            return parentPath + @"\" + relPath;
         }
     }
 }
